@@ -239,9 +239,9 @@ namespace iContactCfg
 		{
 			// assign reference
 			this.form = form;
-			// CodeBase is the executable's location, so all data files are looked up next to the
+			// Location is the executable's path, so all data files are looked up next to the
 			// program rather than in the current directory.
-			programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			// measure buttons
 			Graphics g = this.form.CreateGraphics();
 			// The 12 pixels pad the measured "?" glyph so the [?] button is wider than its text;
