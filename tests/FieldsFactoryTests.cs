@@ -1,0 +1,225 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+// The tests share the data files next to the program, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace iContactCfg.Tests
+{
+	/// <summary>
+	/// Runs the settings form on data files written next to the program, where FieldsFactory looks.
+	/// </summary>
+	public class FieldsFactoryTests
+	{
+		static readonly string dir = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+		const string Cfg = "Field=Special\nName=FormTitle\nLabel=Title\n"
+			+ "Field=Text\nName=Owner\nLabel=Owner\nLength=10\n"
+			+ "Field=Separator\nName=More\nLabel=More\n"
+			+ "Field=FileCombo\nName=Language\nLabel=Language\nFilter=Lang\\*.clng\n"
+			+ "Field=IntCombo\nName=Sort\nLabel=Sort\nValues=A;B;C\n"
+			+ "Field=Int\nName=Rows\nLabel=Rows\nMin=1\nMax=50\n"
+			+ "Field=Checkbox\nName=Photos\nLabel=Photos\n"
+			+ "Field=File\nName=Tone\nLabel=Tone\nFilter=All|*.*\n";
+
+		const string Settings = "[main]\n; kept\nOwner=Anna\nLanguage=english\nSort=2\nRows=10\nPhotos=1\nTone=ring.wav\n";
+
+		public FieldsFactoryTests()
+		{
+			Directory.CreateDirectory(Path.Combine(dir, "Lang"));
+			File.Delete(Path.Combine(dir, "Lang/german.clng"));
+			Write("cfg.dat", Cfg);
+			Write("settings.ini", Settings);
+			Write("Lang/english.clng", "Owner=Owner name\nOwner_Help=Who owns the list.\nB=Bee\n");
+		}
+
+		static void Write(string name, string text)
+		{
+			File.WriteAllText(Path.Combine(dir, name), text);
+		}
+
+		/// <summary>
+		/// The n-th control of the given type on the tab with the given title, brought to the front.
+		/// </summary>
+		static Control Find(Form form, string tab, Type type, int n)
+		{
+			TabControl tabs = (TabControl)form.Controls[0];
+			foreach (TabPage page in tabs.TabPages)
+			{
+				foreach (Control control in page.Controls)
+				{
+					if (page.Text == tab && control.GetType() == type && n-- == 0)
+					{
+						tabs.SelectedTab = page;
+						return control;
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Runs action; each dialog that it opens is handed to answer, which closes it.
+		/// </summary>
+		static void WhileOpen(Action<Form> answer, Action action)
+		{
+			Timer timer = new Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				foreach (Form dialog in new ArrayList(Application.OpenForms))
+				{
+					if (dialog.Modal)
+					{
+						answer(dialog);
+					}
+				}
+			};
+			timer.Start();
+			try
+			{
+				action();
+			}
+			finally
+			{
+				timer.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Runs action, answering each message box with result; returns "caption: text" of each.
+		/// </summary>
+		static ArrayList Answer(DialogResult result, Action action)
+		{
+			ArrayList seen = new ArrayList();
+			WhileOpen(delegate(Form box)
+			{
+				FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+				seen.Add(box.Text + ": " + text.GetValue(box));
+				box.DialogResult = result;
+			}, action);
+			return seen;
+		}
+
+		/// <summary>
+		/// The ids of the running processes named iContact.exe.
+		/// </summary>
+		static ArrayList Running()
+		{
+			ArrayList ids = new ArrayList();
+			foreach (string proc in Directory.GetDirectories("/proc"))
+			{
+				try
+				{
+					if (File.ReadAllText(proc + "/comm").Trim() == "iContact.exe" && !File.ReadAllText(proc + "/stat").Contains(") Z"))
+					{
+						ids.Add(int.Parse(Path.GetFileName(proc)));
+					}
+				}
+				catch (Exception) {}
+			}
+			return ids;
+		}
+
+		[Fact]
+		public void LoadsEveryFieldWithItsValueAndLabel()
+		{
+			using (MainForm form = new MainForm())
+			{
+				Assert.Equal("Title", form.Text);
+				ArrayList tabs = new ArrayList();
+				foreach (TabPage page in ((TabControl)form.Controls[0]).TabPages)
+				{
+					tabs.Add(page.Text);
+				}
+				Assert.Equal(new object[] { "General", "More", "?" }, tabs.ToArray());
+				Assert.Equal("Owner name", Find(form, "General", typeof(Label), 0).Text);
+				Assert.Equal("Anna", Find(form, "General", typeof(TextBox), 0).Text);
+				Assert.Equal("english", Find(form, "More", typeof(ComboBox), 0).Text);
+				Assert.Equal("C", Find(form, "More", typeof(ComboBox), 1).Text);
+				Assert.Equal("Bee", ((ComboBox)Find(form, "More", typeof(ComboBox), 1)).Items[1]);
+				Assert.Equal("10", Find(form, "More", typeof(TextBox), 0).Text);
+				Assert.True(((CheckBox)Find(form, "More", typeof(CheckBox), 0)).Checked);
+				Assert.Equal("ring.wav", Find(form, "More", typeof(TextBox), 1).Text);
+				Assert.False(form.factory.HasConfigChanged());
+			}
+		}
+
+		[Fact]
+		public void ReadsTheLanguageThatTheSettingsNameElseEnglish()
+		{
+			Write("settings.ini", Settings.Replace("english", "german"));
+			Write("Lang/german.clng", "Owner=Besitzer\n");
+			using (MainForm form = new MainForm())
+			{
+				Assert.Equal("Besitzer", Find(form, "General", typeof(Label), 0).Text);
+				Assert.Equal("german", Find(form, "More", typeof(ComboBox), 0).Text);
+			}
+			File.Delete(Path.Combine(dir, "Lang/german.clng"));
+			using (MainForm form = new MainForm())
+			{
+				Assert.Equal("Owner name", Find(form, "General", typeof(Label), 0).Text);
+			}
+		}
+
+		[Fact]
+		public void HelpButtonShowsTheFieldsHelp()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				Button help = (Button)Find(form, "General", typeof(Button), 0);
+				Assert.Equal(new object[] { "Description: Who owns the list." }, Answer(DialogResult.OK, delegate { help.PerformClick(); }).ToArray());
+				// A field without a help text gets no [?] button.
+				Assert.Null(Find(form, "More", typeof(Button), 1));
+			}
+		}
+
+		[Fact]
+		public void NumberFieldWarnsOfTextAndOfValuesOutOfRange()
+		{
+			using (MainForm form = new MainForm())
+			{
+				Control rows = Find(form, "More", typeof(TextBox), 0);
+				ArrayList seen = Answer(DialogResult.OK, delegate { rows.Text = "x"; rows.Text = "99"; rows.Text = "50"; rows.Text = ""; });
+				Assert.Equal(new object[] { "Wrong Value: Numeric value required.", "Wrong Range: Range should be between 1 and 50." }, seen.ToArray());
+			}
+		}
+
+		[Fact]
+		public void FileButtonPutsThePickedFileIntoTheField()
+		{
+			string picked = Path.Combine(dir, "cfg.dat");
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				WhileOpen(delegate(Form dialog)
+				{
+					// The file name box follows the file type box on the dialog.
+					dialog.Controls[7].Text = picked;
+					((Button)dialog.Controls[2]).PerformClick();
+				}, delegate { ((Button)Find(form, "More", typeof(Button), 0)).PerformClick(); });
+				Assert.Equal(picked, Find(form, "More", typeof(TextBox), 1).Text);
+			}
+		}
+
+		[Fact]
+		public void LoadErrorsNameTheFileAndLine()
+		{
+			Write("cfg.dat", "Field=Text\nName=Owner\n\nLbl=Owner\n");
+			MethodInfo main = typeof(MainForm).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+			Assert.Equal(new object[] { ": Error reading the cfg.dat at line 4: Lbl=Owner" }, Answer(DialogResult.OK, delegate { main.Invoke(null, null); }).ToArray());
+			// The reader of cfg.dat is left open by the error until it is collected.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			File.Delete(Path.Combine(dir, "settings.ini"));
+			Exception e = Assert.Throws<Exception>(delegate { new MainForm(); });
+			Assert.Equal("Unable to open " + dir + "\\settings.ini", e.Message);
+		}
+	}
+}
