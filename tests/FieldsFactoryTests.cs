@@ -3,7 +3,9 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 
 // The tests share the data files next to the program, so they run one at a time.
@@ -107,21 +109,31 @@ namespace iContactCfg.Tests
 		}
 
 		/// <summary>
-		/// The ids of the running processes named iContact.exe.
+		/// The ids of the running processes named iContact.exe, once there are as many as expected
+		/// or five seconds have passed.
 		/// </summary>
-		static ArrayList Running()
+		static ArrayList Running(int expected)
 		{
 			ArrayList ids = new ArrayList();
-			foreach (string proc in Directory.GetDirectories("/proc"))
+			for (int wait = 0; wait < 50; wait++)
 			{
-				try
+				ids.Clear();
+				foreach (string proc in Directory.GetDirectories("/proc"))
 				{
-					if (File.ReadAllText(proc + "/comm").Trim() == "iContact.exe" && !File.ReadAllText(proc + "/stat").Contains(") Z"))
+					try
 					{
-						ids.Add(int.Parse(Path.GetFileName(proc)));
+						if (File.ReadAllText(proc + "/comm") == "iContact.exe\n" && !File.ReadAllText(proc + "/stat").Contains(") Z"))
+						{
+							ids.Add(int.Parse(Path.GetFileName(proc)));
+						}
 					}
+					catch (Exception) {}
 				}
-				catch (Exception) {}
+				if (ids.Count == expected)
+				{
+					break;
+				}
+				Thread.Sleep(100);
 			}
 			return ids;
 		}
@@ -220,6 +232,60 @@ namespace iContactCfg.Tests
 			File.Delete(Path.Combine(dir, "settings.ini"));
 			Exception e = Assert.Throws<Exception>(delegate { new MainForm(); });
 			Assert.Equal("Unable to open " + dir + "\\settings.ini", e.Message);
+		}
+
+		[Fact]
+		public void OkSavesTheFormKeepingCommentsAndAddingMissingFields()
+		{
+			Write("settings.ini", Settings.Replace("Tone=ring.wav\n", ""));
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				Find(form, "General", typeof(TextBox), 0).Text = "Bob";
+				((ComboBox)Find(form, "More", typeof(ComboBox), 1)).SelectedIndex = 0;
+				// With no iContact.exe running, nothing is asked.
+				Assert.Empty(Answer(DialogResult.No, delegate { form.Menu.MenuItems[0].PerformClick(); }));
+				Assert.False(form.factory.HasConfigChanged());
+			}
+			Assert.Equal("[main]\n; kept\nOwner=Bob\n\nLanguage=english\n\nSort=0\n\nRows=10\n\nPhotos=1\n\nTone=\n\n",
+				File.ReadAllText(Path.Combine(dir, "settings.ini")));
+		}
+
+		[Fact]
+		public void SavingRestartsTheRunningProgramWhenAsked()
+		{
+			Process old = Process.Start(Path.Combine(dir, "iContact.exe"));
+			try
+			{
+				Assert.Equal(new object[] { old.Id }, Running(1).ToArray());
+				using (MainForm form = new MainForm())
+				{
+					Assert.Equal(new object[] { "Saved: Restart iContact?" }, Answer(DialogResult.Yes, delegate { form.factory.SaveSettings(); }).ToArray());
+				}
+				Assert.True(old.WaitForExit(5000));
+				ArrayList started = Running(1);
+				Assert.Single(started);
+				Assert.NotEqual(old.Id, started[0]);
+			}
+			finally
+			{
+				foreach (int id in Running(1))
+				{
+					Process.GetProcessById(id).Kill();
+				}
+			}
+		}
+
+		[Fact]
+		public void ClosingAfterAChangeAsksToSave()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				Find(form, "General", typeof(TextBox), 0).Text = "Bob";
+				Assert.Equal(new object[] { "Exit: Save changes before exit?" }, Answer(DialogResult.Yes, delegate { form.Menu.MenuItems[1].PerformClick(); }).ToArray());
+			}
+			Assert.Contains("Owner=Bob", File.ReadAllText(Path.Combine(dir, "settings.ini")));
 		}
 	}
 }
