@@ -461,9 +461,8 @@ namespace iContactCfg
 				ControlMapItem item = (ControlMapItem)(i.Current);
 				if (item.control != null && item.field != null)
 				{
-					// Unlike the map lookups, this comparison is case-sensitive, so the name in
-					// cfg.dat must match the settings name exactly or the value reads as "".
-					if (item.field.name.CompareTo(fieldName) == 0)
+					// Like the map lookups, names match whatever their case.
+					if (item.field.name.ToLower().CompareTo(fieldName.ToLower()) == 0)
 					{
 						switch (item.field.type)
 						{
@@ -843,13 +842,11 @@ namespace iContactCfg
 				tab.ResumeLayout(false);
 			}
 			data.Close();
-			AddAbout(tabs);
-			// The About items are added to controlMap before this check, so the count is never
-			// zero at this point and this exception is never raised.
 			if (controlMap.Count == 0)
 			{
 				throw new Exception("No valid data found in " + cfgFile + ", please check its contents");
 			}
+			AddAbout(tabs);
 		}
 
 		/// <summary>

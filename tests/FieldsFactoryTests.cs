@@ -287,5 +287,26 @@ namespace iContactCfg.Tests
 			}
 			Assert.Contains("Owner=Bob", File.ReadAllText(Path.Combine(dir, "settings.ini")));
 		}
+
+		[Fact]
+		public void CfgWithoutFieldsIsALoadError()
+		{
+			Write("cfg.dat", "; only a title\nField=Special\nName=FormTitle\nLabel=Title\n");
+			Exception e = Assert.Throws<Exception>(delegate { new MainForm(); });
+			Assert.Equal("No valid data found in cfg.dat, please check its contents", e.Message);
+		}
+
+		[Fact]
+		public void SettingNamedInAnotherCaseIsKeptOnSave()
+		{
+			Write("settings.ini", Settings.Replace("Language=", "language="));
+			using (MainForm form = new MainForm())
+			{
+				Assert.Equal("english", Find(form, "More", typeof(ComboBox), 0).Text);
+				Assert.False(form.factory.HasConfigChanged());
+				form.factory.SaveSettings();
+			}
+			Assert.Contains("\nlanguage=english\n", File.ReadAllText(Path.Combine(dir, "settings.ini")));
+		}
 	}
 }
