@@ -122,7 +122,9 @@ namespace iContactCfg.Tests
 				{
 					try
 					{
-						if (File.ReadAllText(proc + "/comm") == "iContact.exe\n" && !File.ReadAllText(proc + "/stat").Contains(") Z"))
+						// stat reads "pid (name) state ..."; an ended process not yet reaped is in state Z.
+						string stat = File.ReadAllText(proc + "/stat");
+						if (stat.Contains(" (iContact.exe) ") && !stat.Contains(") Z "))
 						{
 							ids.Add(int.Parse(Path.GetFileName(proc)));
 						}
