@@ -115,7 +115,7 @@ namespace iContactCfg
 			public string label;
 			public string help;
 			public MyFieldType type;
-			public string value;
+			public string value = "";
 		};
 
 		private class MySpecialField : MyField
@@ -209,7 +209,7 @@ namespace iContactCfg
 		/// <summary>
 		/// Current processed section of settings file (in SettingsMap)
 		/// </summary>
-		private string currentSection;
+		private string currentSection = "";
 		#endregion
 
 		#region Private static data
@@ -275,9 +275,8 @@ namespace iContactCfg
 			while (i.MoveNext())
 			{
 				SettingsMapItem item = (SettingsMapItem)i.Current;
-				// A settings entry with no matching control returns "", so any such entry with a
-				// non-empty stored value counts as changed.
-				value = GetGuiFieldValue(item.name);
+				// A settings entry with no matching control keeps its stored value.
+				value = GetGuiFieldValue(item.name, item.value);
 				if (value.CompareTo(item.value) != 0)
 				{
 					return true;
@@ -301,9 +300,9 @@ namespace iContactCfg
 			{
 				SettingsMapItem item = (SettingsMapItem)i.Current;
 				// The GUI value is written back into the map before writing, so after saving,
-				// HasConfigChanged compares against the saved values. A field with no control
-				// yields "" and overwrites its stored value with an empty string.
-				item.value = GetGuiFieldValue(item.name);
+				// HasConfigChanged compares against the saved values. An entry with no control
+				// keeps its stored value.
+				item.value = GetGuiFieldValue(item.name, item.value);
 				if (this.currentSection.CompareTo(item.section) != 0)
 				{
 					this.currentSection = item.section;
@@ -452,8 +451,8 @@ namespace iContactCfg
 		/// <summary>
 		/// Retrieves value of control corresponding to given field name.
 		/// </summary>
-		/// <returns>String value.</returns>
-		private string GetGuiFieldValue(string fieldName)
+		/// <returns>String value, or defValue when no control has that name.</returns>
+		private string GetGuiFieldValue(string fieldName, string defValue)
 		{
 			IEnumerator i = this.controlMap.GetEnumerator();
 			while (i.MoveNext())
@@ -498,7 +497,7 @@ namespace iContactCfg
 					}
 				}
 			}
-			return "";
+			return defValue;
 		}
 
 		/// <summary>
@@ -554,9 +553,8 @@ namespace iContactCfg
 					}
 					else
 					{
-						// Only the first two parts are used, so a value containing '=' is cut at
-						// that sign and the rest is lost on save.
-						string[] temp = line.Split(new char[1]{'='});
+						// Only the first '=' splits, so a value may contain '=' itself.
+						string[] temp = line.Split(new char[1]{'='}, 2);
 						if (temp.Length < 2)
 						{
 							throw new Exception("Error reading the " + iniFile + 
@@ -632,7 +630,7 @@ namespace iContactCfg
 					&& !line.StartsWith(@"//") 
 					&& !line.StartsWith(";"))
 				{
-					string[] temp = line.Split(new char[1]{'='});
+					string[] temp = line.Split(new char[1]{'='}, 2);
 					if (temp.Length < 2)
 					{
 						throw new Exception("Error reading the " + fileName + 
@@ -899,7 +897,7 @@ namespace iContactCfg
 					&& !line.StartsWith(@"//") 
 					&& !line.StartsWith(";"))
 				{
-					string[] temp = line.Split(new char[1]{'='});
+					string[] temp = line.Split(new char[1]{'='}, 2);
 					if (temp.Length < 2 ||
 						temp[0].ToLower().CompareTo(name.ToLower()) != 0)
 					{

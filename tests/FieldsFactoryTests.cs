@@ -20,7 +20,7 @@ namespace iContactCfg.Tests
 	{
 		static readonly string dir = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
 
-		const string Cfg = "Field=Special\nName=FormTitle\nLabel=Title\n"
+		const string Cfg = "Field=Special\nName=FormTitle\nLabel=Title (A=B)\n"
 			+ "Field=Text\nName=Owner\nLabel=Owner\nLength=10\n"
 			+ "Field=Separator\nName=More\nLabel=More\n"
 			+ "Field=FileCombo\nName=Language\nLabel=Language\nFilter=Lang\\*.clng\n"
@@ -37,7 +37,7 @@ namespace iContactCfg.Tests
 			File.Delete(Path.Combine(dir, "Lang/german.clng"));
 			Write("cfg.dat", Cfg);
 			Write("settings.ini", Settings);
-			Write("Lang/english.clng", "Owner=Owner name\nOwner_Help=Who owns the list.\nB=Bee\n");
+			Write("Lang/english.clng", "Owner=Owner name\nOwner_Help=Who owns the list, e.g. Owner=Anna.\nB=Bee\n");
 		}
 
 		static void Write(string name, string text)
@@ -145,7 +145,7 @@ namespace iContactCfg.Tests
 		{
 			using (MainForm form = new MainForm())
 			{
-				Assert.Equal("Title", form.Text);
+				Assert.Equal("Title (A=B)", form.Text);
 				ArrayList tabs = new ArrayList();
 				foreach (TabPage page in ((TabControl)form.Controls[0]).TabPages)
 				{
@@ -179,6 +179,11 @@ namespace iContactCfg.Tests
 			{
 				Assert.Equal("Owner name", Find(form, "General", typeof(Label), 0).Text);
 			}
+			Write("settings.ini", Settings.Replace("Language=english\n", ""));
+			using (MainForm form = new MainForm())
+			{
+				Assert.Equal("Owner name", Find(form, "General", typeof(Label), 0).Text);
+			}
 		}
 
 		[Fact]
@@ -188,7 +193,7 @@ namespace iContactCfg.Tests
 			{
 				form.Show();
 				Button help = (Button)Find(form, "General", typeof(Button), 0);
-				Assert.Equal(new object[] { "Description: Who owns the list." }, Answer(DialogResult.OK, delegate { help.PerformClick(); }).ToArray());
+				Assert.Equal(new object[] { "Description: Who owns the list, e.g. Owner=Anna." }, Answer(DialogResult.OK, delegate { help.PerformClick(); }).ToArray());
 				// A field without a help text gets no [?] button.
 				Assert.Null(Find(form, "More", typeof(Button), 1));
 			}
@@ -299,16 +304,18 @@ namespace iContactCfg.Tests
 		}
 
 		[Fact]
-		public void SettingNamedInAnotherCaseIsKeptOnSave()
+		public void SettingsWithoutASectionOrAFieldInAnotherCaseOrHoldingEqualsAreKeptOnSave()
 		{
-			Write("settings.ini", Settings.Replace("Language=", "language="));
+			Write("settings.ini", Settings.Replace("[main]\n", "").Replace("Language=", "language=").Replace("Anna", "Anna=A") + "Extra=kept\n");
 			using (MainForm form = new MainForm())
 			{
 				Assert.Equal("english", Find(form, "More", typeof(ComboBox), 0).Text);
+				Assert.Equal("Anna=A", Find(form, "General", typeof(TextBox), 0).Text);
 				Assert.False(form.factory.HasConfigChanged());
 				form.factory.SaveSettings();
 			}
-			Assert.Contains("\nlanguage=english\n", File.ReadAllText(Path.Combine(dir, "settings.ini")));
+			Assert.Equal("; kept\nOwner=Anna=A\n\nlanguage=english\n\nSort=2\n\nRows=10\n\nPhotos=1\n\nTone=ring.wav\n\nExtra=kept\n\n",
+				File.ReadAllText(Path.Combine(dir, "settings.ini")));
 		}
 	}
 }
