@@ -519,11 +519,17 @@ namespace iContactCfg
 			SettingsMapItem item = new SettingsMapItem();
 			// One item is reused as a scratch buffer; each pair is copied before adding so later
 			// reads do not overwrite stored entries.
-			while (GetIniPair(item, data, ref lineNo))
+			try
 			{
-				settingsMap.Add(new SettingsMapItem(item));
+				while (GetIniPair(item, data, ref lineNo))
+				{
+					settingsMap.Add(new SettingsMapItem(item));
+				}
 			}
-			data.Close();
+			finally
+			{
+				data.Close();
+			}
 		}
 
 		/// <summary>
@@ -609,11 +615,17 @@ namespace iContactCfg
 			languageMap = new ArrayList();
 			int lineNo = 0;
 			LanguageMapItem item = new LanguageMapItem();
-			while (GetLngPair(item, data, fileName, ref lineNo))
+			try
 			{
-				languageMap.Add(new LanguageMapItem(item));
+				while (GetLngPair(item, data, fileName, ref lineNo))
+				{
+					languageMap.Add(new LanguageMapItem(item));
+				}
 			}
-			data.Close();
+			finally
+			{
+				data.Close();
+			}
 		}
 
 		/// <summary>
