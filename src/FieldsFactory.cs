@@ -1282,11 +1282,11 @@ namespace iContactCfg
 				FileInfo file = (FileInfo)i.Current;
 				// The extension is cut at its first occurrence in the name, which is also where a
 				// name repeating the extension text would be cut.
-				string item2 = file.Name.Substring(0, file.Name.IndexOf(file.Extension));
-				int index2 = combo.Items.Add(item2);
-				if (item2.ToLower().CompareTo(fileSelectedLower) == 0)
+				string name = file.Name.Substring(0, file.Name.IndexOf(file.Extension));
+				int nameIndex = combo.Items.Add(name);
+				if (name.ToLower().CompareTo(fileSelectedLower) == 0)
 				{
-					index = index2;
+					index = nameIndex;
 				}
 			}
 			// With no matching file, index stays -1 and nothing is selected, so saving writes an
