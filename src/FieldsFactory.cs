@@ -774,7 +774,7 @@ namespace iContactCfg
 							((MyIntComboField)field).values = new ArrayList(labels.Length);
 							for (int i=0; i<labels.Length; i++)
 							{
-								((MyIntComboField)field).values.Add(Localize(labels[i], (string)labels[i].Clone()));
+								((MyIntComboField)field).values.Add(Localize(labels[i], labels[i]));
 							}
 							CreateIntComboField(item);
 						}
@@ -1133,7 +1133,6 @@ namespace iContactCfg
 			{
 				return 0;
 			}
-			int minHeight = 0;
 			Graphics g = form.CreateGraphics();
 			SizeF size = g.MeasureString(label.Text, label.Font);
 			int width = (int)(size.Width) + 5;
@@ -1154,8 +1153,7 @@ namespace iContactCfg
 			}
 			label.Left = nMarginLeft;
 			label.Width = nMinLabelWidth;
-			minHeight = label.Height;
-			return minHeight;
+			return label.Height;
 		}
 
 		/// <summary>
